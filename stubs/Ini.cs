@@ -8,7 +8,7 @@ namespace Smdn.Formats.Ini {
   public class IniDocument {
     public static IniDocument Load(string path)
     {
-      return new IniDocument(CreateParser().ReadFile(path));
+      return new IniDocument(new FileIniDataParser().ReadFile(path));
     }
 
     public IniDocument(): this(new IniData())
@@ -45,15 +45,7 @@ namespace Smdn.Formats.Ini {
 
     public void Save(string path)
     {
-      CreateParser().WriteFile(path, data);
-    }
-
-    private static FileIniDataParser CreateParser()
-    {
-      var parser = new FileIniDataParser();
-      // Values such as "imap://user;AUTH=*@host/" hold ';', so it can't start a comment.
-      parser.Parser.Configuration.CommentString = "#";
-      return parser;
+      new FileIniDataParser().WriteFile(path, data);
     }
 
     private IniData data;
