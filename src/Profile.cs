@@ -31,13 +31,13 @@ namespace Smdn.Applications.MRAConnector {
         UserName = ImapStyleUriParser.GetUser(authority);
         var authType = ImapStyleUriParser.GetAuthType(authority);
         // A missing auth type is kept as null rather than an empty string.
-        AuthType = (authType == null) ? (string)null : authType.Value;
+        AuthType = (authType == null) ? null : authType.Value;
       }
       else if (PopUri.IsPop(authority)) {
         ProtocolType = ProtocolType.Pop;
         UserName = PopStyleUriParser.GetUser(authority);
         var authType = PopStyleUriParser.GetAuthType(authority);
-        AuthType = (authType == null) ? (string)null : authType.Value;
+        AuthType = (authType == null) ? null : authType.Value;
       }
       else {
         throw new ArgumentException("uri is not IMAP URL or POP URL", "authority");
